@@ -2,5 +2,5 @@ namespace calneRen {
 	/// <summary>
 	/// NONE means no install, update or removal is done for the item.
 	/// </summary>
-	public enum SDKItemInstallAction { NONE, UPDATE, INSTALL, REMOVE };
+	public enum SDKItemInstallAction { NONE, UPDATE, INSTALL, DELETE };
 }

@@ -513,7 +513,7 @@ namespace obreRex {
 				data = data.Substring(0, varStart) + variables[variable] + data.Substring(varEnd + 1);
 			}
 		}
-		public static string GetString(string objectPath, object json, Dictionary<string, string> variables) {
+		public static string GetString(string objectPath, object json, Dictionary<string, string> variables = null) {
 			var res = GetObject(objectPath, json) as string;
 			// Only string values are resolved. Numbers, lists and objects yield null here.
 			if ((res != null) && (variables != null)) res = ResolveVariable(res, variables);
