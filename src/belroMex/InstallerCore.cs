@@ -238,13 +238,16 @@ namespace belroMex
                     return;
                 ReadEnvironment();
                 CheckInstalledItems();
-
-                CheckVersions();
             }
 
-            // This runs after CheckVersions, so the Visual Studio lines that CheckVersions writes
-            // to the log are based on VSVersionsInstalled before this call fills it.
+            // Runs before CheckVersions, so the Visual Studio lines that CheckVersions writes to
+            // the log see the instances found here.
             CheckVSExtension();
+
+            if (UninstallMode == false)
+            {
+                CheckVersions();
+            }
 
             Initialized = true;
         }
@@ -302,9 +305,7 @@ namespace belroMex
                 else
                 {
                     WebClient client = new WebClient();
-                    // The download always uses Types.DEFAULT_INSTALLER_WEB_PATH, not
-                    // InstallerWebPath.
-                    dlBytes = client.DownloadData(Types.DEFAULT_INSTALLER_WEB_PATH + "/belroMex" + ".json");
+                    dlBytes = client.DownloadData(InstallerWebPath + "/belroMex" + ".json");
                 }
 
                 JavaScriptSerializer ser = new JavaScriptSerializer();
