@@ -369,15 +369,15 @@ namespace calneRen
         }
 
         /// <summary>
-        /// This packs Major and Build into a single number as Major * 1000 + Build. Example:
-        /// 13.0.2628 becomes 15628, because the build overflows into the thousands. A version that
-        /// is only a number of 1000 or more is returned unchanged, as the same instance.
+        /// This packs Major and Build into a single number as Major * 10000 + Build. Example:
+        /// 13.0.2628 becomes 132628. A version that is only a number of 1000 or more is returned
+        /// unchanged, as the same instance.
         /// </summary>
         public SDKVersion ToInnoBuildNumber()
         {
             if (Major >= 1000 && Minor == -1 && Build == -1 && Revision == -1) return this;
             SDKVersion retVersion = new SDKVersion();
-            retVersion.Major = Major * 1000;                        retVersion.numberSet[MAJOR] = true;
+            retVersion.Major = Major * 10000;                        retVersion.numberSet[MAJOR] = true;
             if (Build != -1) retVersion.Major += Build;
             return retVersion;
         }

@@ -33,7 +33,8 @@ namespace calneRen {
     }
 
     /// <summary>
-    /// Variables are stored in the order they appear; when a name is defined twice, the first value
+    /// Variables are stored in the order they appear, under their lower-cased names, as
+    /// JSONTools.ResolveVariable looks them up; when a name is defined twice, the first value
     /// wins and later ones are ignored. Entries missing a name or a value are skipped.
     /// </summary>
     private void LoadVariables(Array jsonVarObject) {
@@ -42,6 +43,7 @@ namespace calneRen {
         string value = JSONTools.GetString("value", fileJSON);
 
         if (name != null && value != null) {
+          name = name.ToLower();
           if (!variables.ContainsKey(name)) {
             variables.Add(name, value);
           }
@@ -284,7 +286,7 @@ namespace calneRen {
       object productDetailsJSON = products[name];
 
       string displayName = JSONTools.GetString("displayName", productDetailsJSON, variables);
-      if (string.IsNullOrEmpty("displayName")) {
+      if (string.IsNullOrEmpty(displayName)) {
         throw new Exception("Loading JSON failed: property productDetails." + name + ".displayName not found or empty");
       }
       string sdkName = JSONTools.GetString("sdkName", productDetailsJSON, variables); // optional
