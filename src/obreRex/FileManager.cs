@@ -65,9 +65,8 @@ namespace obreRex {
 				// When directWebRead is set, the bytes come straight from the web source and
 				// nothing is stored under LocalDir.
 				if (directWebRead) return await ReadFileFromWebSourceAsync(fileName); // do not save content as a file
-				// The file is saved to LocalDir/fileName. destFile is passed as the second
-				// argument, so the download URI is built from a null name here.
-				await DownloadFileAsync(null, fileName);
+				// The file is saved to LocalDir/fileName.
+				await DownloadFileAsync(fileName);
 			}
 
 			// LastResult stays ERROR unless the read below completes.
@@ -125,6 +124,7 @@ namespace obreRex {
 				}
 
 				var uri = new Uri(DownloadURI + "/" + fileName);
+				curProcessingFile = fileName;
 				OnWriteLog?.Invoke(String.Format("Downloading {0} ({1} --> {2})", fileName, uri, destFile));
 				await client.DownloadFileTaskAsync(uri, destFile).ConfigureAwait(true);
 				LastResult = FileOperationResult.DOWNLOADED;
@@ -279,7 +279,7 @@ namespace obreRex {
 			inFile.Close();
 			outFile.Close();
 
-			LastResult = FileOperationResult.DELETED;
+			LastResult = FileOperationResult.WRITTEN;
 		}
 
 		public async Task CopyFileAsync(string fileName, string destPath, bool noProgress = false) {
@@ -425,6 +425,7 @@ namespace obreRex {
 			WebClient client = new WebClient();
 			client.DownloadProgressChanged += OnDownloadProgress;
 			var addr = new Uri(DownloadURI + "/" + fileName);
+			curProcessingFile = fileName;
 			OnWriteLog?.Invoke("    Downloading " + addr.ToString());
 
 			try {
