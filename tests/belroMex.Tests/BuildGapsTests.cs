@@ -53,14 +53,4 @@ namespace belroMex.Tests
             Assert.Equal(SDKItemInstallAction.NONE, install.InstallAction);
         }
     }
-
-    static class TestDirs
-    {
-        public static string New()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "belroMexTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-    }
 }
