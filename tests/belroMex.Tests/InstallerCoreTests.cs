@@ -117,6 +117,7 @@ namespace belroMex.Tests
             finally
             {
                 Core.DeleteKey();
+                Directory.Delete(path, true);
             }
         }
 
