@@ -89,7 +89,7 @@ namespace belroMex
             }
             onSetupStart?.Invoke(items);
 
-            fileManager.OnProgress += (progress, detail) => onSetupProgress?.Invoke(curItem, curAction, progress, curItem.FileName);
+            fileManager.OnProgress += (progress, detail) => Report(curAction, progress);
             var unpackedDirs = new List<string>();
             try
             {
