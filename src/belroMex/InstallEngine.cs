@@ -33,6 +33,7 @@ namespace belroMex
             public string Version { get; set; } = "";
             public string FileName { get; set; } = "";
             public string DestPath { get; set; } = "";
+            public string VSInstanceID { get; set; } = "";
         }
 
         public InstallEngine(InstallerCore core, InstallerCore.InstallSet installSet, InstallerCore.SetupStart onSetupStart, InstallerCore.SetupProgress onSetupProgress, InstallerCore.SetupDone onSetupDone, InstallerCore.UninstallStep onUninstallStep)
@@ -84,7 +85,10 @@ namespace belroMex
             {
                 foreach (var vs in core.VSVersionsInstalled)
                 {
-                    if (vs.InstallExtension) items.Add(NewItem(InstallerCore.Product.VSExtension, vs.ProductName, core.VSExtensionVersionAvailable, "obreRex." + core.VSExtensionVersionAvailable + ".vsix", vs.Path));
+                    if (vs.InstallExtension == false) continue;
+                    var vsItem = NewItem(InstallerCore.Product.VSExtension, vs.ProductName, core.VSExtensionVersionAvailable, "obreRex." + core.VSExtensionVersionAvailable + ".vsix", vs.Path);
+                    vsItem.VSInstanceID = vs.InstanceID;
+                    items.Add(vsItem);
                 }
             }
             onSetupStart?.Invoke(items);
@@ -107,7 +111,7 @@ namespace belroMex
                     {
                         var vsixFile = new SDKItemFile("", item.FileName, "", SDKItemFile.Actions.VSIX_SETUP, "", null);
                         fileManager.CheckOfflineFile(vsixFile);
-                        var vsix = new SDKExtensionInstallation() { VSPath = item.DestPath, VSProductName = item.Name, vsixFile = vsixFile };
+                        var vsix = new SDKExtensionInstallation() { VSPath = item.DestPath, VSProductName = item.Name, VSInstanceID = item.VSInstanceID, vsixFile = vsixFile };
                         await fileManager.InstallVSIXAsync(vsix, core.LogFile + ".vsix.log").ConfigureAwait(false);
                     }
                     else
@@ -157,7 +161,7 @@ namespace belroMex
                 {
                     if (vs.ExtensionInstalled == false) continue;
                     onUninstallStep?.Invoke(vs.ProductName, 0);
-                    var vsix = new SDKExtensionInstallation() { VSPath = vs.Path, VSProductName = vs.ProductName, InstalledExtensionID = InstallerCore.VSID };
+                    var vsix = new SDKExtensionInstallation() { VSPath = vs.Path, VSProductName = vs.ProductName, VSInstanceID = vs.InstanceID, InstalledExtensionID = InstallerCore.VSID };
                     await fileManager.UninstallVSIXAsync(vsix, core.LogFile + ".vsix.log").ConfigureAwait(false);
                     onUninstallStep?.Invoke(vs.ProductName, 100);
                 }

@@ -684,6 +684,7 @@ namespace belroMex
             public bool ExtensionInstalled { get; set; } = false;
             public bool InstallExtension { get; set; } = false;
             public string ExtensionVersionInstalled { get; set; } = "";
+            public string InstanceID { get; set; } = "";
         }
 
         /// <summary>
@@ -759,6 +760,7 @@ namespace belroMex
                 VSVersion curVSVersion = new VSVersion();
                 curVSVersion.ProductName = dictEntry["displayName"] as string;
                 curVSVersion.Version = dictEntry["installationVersion"] as string;
+                if (dictEntry.ContainsKey("instanceId")) curVSVersion.InstanceID = dictEntry["instanceId"] as string;
                 Log("Visual-Studio found: " + curVSVersion.ProductName + ", " + curVSVersion.Version);
 
                 curVSVersion.Path = System.IO.Path.GetDirectoryName(dictEntry["productPath"] as string);

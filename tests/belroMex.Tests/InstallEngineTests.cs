@@ -34,7 +34,7 @@ namespace belroMex.Tests
                     Assert.True(core.FirstTimeInstall);
                     core.InstallerWebPath = server.Uri;
                     core.InstallPath = path;
-                    core.VSVersionsInstalled.Add(new InstallerCore.VSVersion() { ProductName = "VS", Version = "15.9", Path = TestDirs.Stubs, InstallExtension = true });
+                    core.VSVersionsInstalled.Add(new InstallerCore.VSVersion() { ProductName = "VS", Version = "15.9", Path = TestDirs.Stubs, InstallExtension = true, InstanceID = "a1b2c3" });
                     var events = new List<string>();
                     core.OnSetupStart += items => events.Add("start " + items.Count);
                     core.OnSetupProgress += (item, action, progress, fileName) => events.Add(action + " " + item.Product + " " + progress);
@@ -48,6 +48,7 @@ namespace belroMex.Tests
                     Assert.Equal("arm", File.ReadAllText(Path.Combine(core.ARMCompilerPaths["7.2.0"], "bin", "gcc")));
                     Assert.Equal("x64", File.ReadAllText(Path.Combine(core.x64CompilerPaths["7.2.0"], "bin", "gcc")));
                     Assert.Contains("obreRex.13.0.2628.0.vsix", File.ReadAllText(core.LogFile + ".vsix.log"));
+                    Assert.Contains("/instanceids:a1b2c3 ", File.ReadAllText(core.LogFile + ".vsix.log"));
 
                     Assert.Equal("start 6", events[0]);
                     Assert.Equal("done", events[events.Count - 1]);
@@ -116,7 +117,7 @@ namespace belroMex.Tests
                 using (var key = Core.Key(true)) { key.SetValue("Company", "Foo"); key.SetValue("SDKToolsDir", path); }
                 var core = new InstallerCore() { UninstallMode = true, InstallerWebPath = TestDirs.Uri(path) };
                 Core.Run(core, "ReadRegistry", "CheckVSExtension");
-                core.VSVersionsInstalled.Add(new InstallerCore.VSVersion() { ProductName = "VS", Path = TestDirs.Stubs, ExtensionInstalled = true });
+                core.VSVersionsInstalled.Add(new InstallerCore.VSVersion() { ProductName = "VS", Path = TestDirs.Stubs, ExtensionInstalled = true, InstanceID = "d4e5f6" });
                 var steps = new List<string>();
                 core.OnUninstallStep += (name, progress) => steps.Add(name + " " + progress);
 
@@ -127,6 +128,7 @@ namespace belroMex.Tests
                 Assert.Equal("VS 0", steps[0]);
                 Assert.Contains(path + " 100", steps);
                 Assert.Contains("/uninstall:" + InstallerCore.VSID, File.ReadAllText(core.LogFile + ".vsix.log"));
+                Assert.Contains("/instanceids:d4e5f6", File.ReadAllText(core.LogFile + ".vsix.log"));
             }
             finally
             {
