@@ -85,10 +85,7 @@ namespace belroMex
             {
                 foreach (var vs in core.VSVersionsInstalled)
                 {
-                    if (vs.InstallExtension == false) continue;
-                    var vsItem = NewItem(InstallerCore.Product.VSExtension, vs.ProductName, core.VSExtensionVersionAvailable, "obreRex." + core.VSExtensionVersionAvailable + ".vsix", vs.Path);
-                    vsItem.VSInstanceID = vs.InstanceID;
-                    items.Add(vsItem);
+                    if (vs.InstallExtension) items.Add(NewItem(InstallerCore.Product.VSExtension, vs.ProductName, core.VSExtensionVersionAvailable, "obreRex." + core.VSExtensionVersionAvailable + ".vsix", vs.Path, vs.InstanceID));
                 }
             }
             onSetupStart?.Invoke(items);
@@ -184,9 +181,9 @@ namespace belroMex
             onSetupDone?.Invoke();
         }
 
-        InstallItem NewItem(InstallerCore.Product product, string name, string version, string fileName, string destPath)
+        InstallItem NewItem(InstallerCore.Product product, string name, string version, string fileName, string destPath, string vsInstanceID = "")
         {
-            return new InstallItem() { Product = product, Name = name, Version = version, FileName = fileName, DestPath = destPath };
+            return new InstallItem() { Product = product, Name = name, Version = version, FileName = fileName, DestPath = destPath, VSInstanceID = vsInstanceID };
         }
 
         void Report(InstallerCore.InstallAction action, int progress)
