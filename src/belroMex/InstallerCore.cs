@@ -481,6 +481,7 @@ namespace belroMex
 
             VSConnectionStore = (string)obreRexKey.GetValue("AppPlatformStore", null);
             if (VSConnectionStore == null) VSConnectionStore = "%APPDATA%\\pelvovo\\VisualStudioPackage";
+            obreRexKey.Close();
 
             // If PELVOVO-SDK is not defined, the expansion leaves the text unchanged.
             // CheckInstalledItems compares against that literal text to detect this case.
@@ -701,45 +702,48 @@ namespace belroMex
             // Step 1: - find out if we have VS2017 install and where
             try
             {
-                Process curExec = new Process();
-                // vswhere is expected at its fixed location under Program Files (x86). If it is
-                // absent, Start throws and the catch below logs the failure.
-                curExec.StartInfo.FileName = "C:\\Program Files (x86)\\Microsoft Visual Studio\\Installer\\vswhere.exe";
-                curExec.StartInfo.Arguments = "-all -prerelease -format json";
-                curExec.StartInfo.UseShellExecute = false;
-                curExec.StartInfo.RedirectStandardOutput = true;
-                curExec.StartInfo.RedirectStandardError = true;
-                curExec.StartInfo.CreateNoWindow = true;
-
-                curExec.Start();
-                // stdout is read to the end before stderr. Output written only to stderr is
-                // checked after that.
-                string result = curExec.StandardOutput.ReadToEnd();
-                string errors = curExec.StandardError.ReadToEnd();
-
-                if (string.IsNullOrEmpty(errors) == false)
+                using (Process curExec = new Process())
                 {
-                    Log("Executing vswhere.exe returns an error: " + errors);
-                    return;
+                    // vswhere is expected at its fixed location under Program Files (x86). If it is
+                    // absent, Start throws and the catch below logs the failure.
+                    curExec.StartInfo.FileName = "C:\\Program Files (x86)\\Microsoft Visual Studio\\Installer\\vswhere.exe";
+                    curExec.StartInfo.Arguments = "-all -prerelease -format json";
+                    curExec.StartInfo.UseShellExecute = false;
+                    curExec.StartInfo.RedirectStandardOutput = true;
+                    curExec.StartInfo.RedirectStandardError = true;
+                    curExec.StartInfo.CreateNoWindow = true;
+
+                    curExec.Start();
+                    // Both pipes are read at once, so vswhere never blocks on a full one. Output
+                    // written only to stderr is checked after that.
+                    var errorsRead = curExec.StandardError.ReadToEndAsync();
+                    string result = curExec.StandardOutput.ReadToEnd();
+                    string errors = errorsRead.Result;
+
+                    if (string.IsNullOrEmpty(errors) == false)
+                    {
+                        Log("Executing vswhere.exe returns an error: " + errors);
+                        return;
+                    }
+
+                    curExec.WaitForExit();
+
+                    int startJSON = result.IndexOf('{');
+                    int endJSON = result.LastIndexOf('}');
+                    // The two values are equal only when both are -1, meaning the output contains no
+                    // JSON object at all.
+                    if (startJSON == endJSON)
+                    {
+                        Log("Cannot find Visual Studio installation. Required version is Visual Studio 2017, v15.2 or newer.");
+                        return;
+                    }
+
+                    JavaScriptSerializer ser = new JavaScriptSerializer();
+                    // The array output is wrapped in an object, so the deserializer returns a
+                    // dictionary and the list can be taken from "result" as an Array.
+                    result = "{ result: " + result + " }";
+                    VSInstallations = ((Dictionary<string, object>)ser.DeserializeObject(result))["result"] as Array;
                 }
-
-                curExec.WaitForExit();
-
-                int startJSON = result.IndexOf('{');
-                int endJSON = result.LastIndexOf('}');
-                // The two values are equal only when both are -1, meaning the output contains no
-                // JSON object at all.
-                if (startJSON == endJSON)
-                {
-                    Log("Cannot find Visual Studio installation. Required version is Visual Studio 2017, v15.2 or newer.");
-                    return;
-                }
-
-                JavaScriptSerializer ser = new JavaScriptSerializer();
-                // The array output is wrapped in an object, so the deserializer returns a
-                // dictionary and the list can be taken from "result" as an Array.
-                result = "{ result: " + result + " }";
-                VSInstallations = ((Dictionary<string, object>)ser.DeserializeObject(result))["result"] as Array;
             }
             catch(Exception e)
             {
@@ -1002,6 +1006,7 @@ namespace belroMex
             if ((propKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, regView).OpenSubKey(path)) != null)
             {
                 sysCompanyName = (string)propKey.GetValue("RegisteredOrganization", null);
+                propKey.Close();
             }
 
             return string.IsNullOrEmpty(sysCompanyName) == false ? sysCompanyName : "Company";
@@ -1123,6 +1128,7 @@ namespace belroMex
                     if (winVersion.Version.Minor == 0)
                     {
                         WindowsVersionStr = "Windows Vista";
+                        WindowsVersionMatch = false;
                     }
                     else if (winVersion.Version.Minor == 1)
                     {
@@ -1155,7 +1161,7 @@ namespace belroMex
             Log("Windows version found: " + WindowsVersionStr);
             if (WindowsVersionMatch == false)
             {
-                Log("Windows version error - please upgrade to Windows 8 or newer.");
+                Log("Windows version error - please upgrade to Windows 7 SP1 or newer.");
             }
         }
 

@@ -94,11 +94,13 @@ namespace calneRen {
 
       ParseSetupItems();
 
-      // Only the installed-products manifest carries config.installedProducts; each listed name
-      // must already be parsed from productList, otherwise loading fails. A manifest of this type
-      // without that array makes installedProducts null here.
+      // Only the installed-products manifest carries config.installedProducts; it must be there,
+      // and each listed name must already be parsed from productList, otherwise loading fails.
       if (!IsSetupJSON) {
         Array installedProducts = JSONTools.GetObject("config\\installedProducts", json) as Array;
+        if (installedProducts == null) {
+          throw new Exception("Loading JSON failed: property config.installedProducts not found");
+        }
         SDKItemsInstalled = new List<SDKItem>();
         foreach (String installedItemName in installedProducts) {
           SDKItem installedItem = this.SDKItems.Find(x => x.Name == installedItemName);
@@ -220,7 +222,9 @@ namespace calneRen {
 
         fileItem.Add("action", file.ActionStr());
 
-        if (file.Action == SDKItemFile.Actions.VSIX_SETUP) {
+        // Details are written for the files that were read with them, those of Visual Studio
+        // extension items; a .vsix file of another item has none.
+        if (file.VSIX != null) {
           Dictionary<string, object> vsixDetails = new Dictionary<string, object>();
           vsixDetails.Add("extensionGUID", file.VSIX.ExtensionGUID);
           // A missing minimum or maximum Visual Studio version is written as "*", meaning no bound

@@ -72,17 +72,19 @@ namespace obreRex {
 			// LastResult stays ERROR unless the read below completes.
 			LastResult = FileOperationResult.ERROR;
 
-			var fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
-			long fileSize = fs.Length;
+			long fileSize;
+			byte[] data;
+			using (var fs = new FileStream(fn, FileMode.Open, FileAccess.Read)) {
+				fileSize = fs.Length;
 
-			// Zero-length files count as a failure, matching the empty check for web reads.
-			if (fileSize == 0) {
-				throw new Exception("Failed to load " + fileName + ": The file has no content.");
+				// Zero-length files count as a failure, matching the empty check for web reads.
+				if (fileSize == 0) {
+					throw new Exception("Failed to load " + fileName + ": The file has no content.");
+				}
+
+				data = new byte[fileSize];
+				await fs.ReadAsync(data, 0, (int)fileSize).ConfigureAwait(false);
 			}
-
-			var data = new byte[fileSize];
-			await fs.ReadAsync(data, 0, (int)fileSize).ConfigureAwait(false);
-			fs.Close();
 
 			LastResult = FileOperationResult.READ;
 			OnWriteLog?.Invoke(String.Format("  File loaded - {0} bytes read.", fileSize));
@@ -102,10 +104,10 @@ namespace obreRex {
 				File.Delete(fileName);
 			}
 
-			var fs = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write);
 			byte[] byteData = System.Text.Encoding.UTF8.GetBytes(data);
-			await fs.WriteAsync(byteData, 0, byteData.Length);
-			fs.Close();
+			using (var fs = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.Write)) {
+				await fs.WriteAsync(byteData, 0, byteData.Length);
+			}
 
 			OnWriteLog?.Invoke(String.Format("    Writing file completed - {0} bytes written.", byteData.Length));
 			LastResult = FileOperationResult.WRITTEN;
@@ -191,48 +193,46 @@ namespace obreRex {
 			OnWriteLog?.Invoke("Decompressing file " + fileName + " to " + destPath + ".");
 
 			Directory.CreateDirectory(destPath);
-			var zipFile = ZipFile.OpenRead(Path.Combine(LocalDir, fileName));
-			string baseDir = Path.GetFullPath(destPath);
-			// The trailing separator is appended so the prefix test below compares whole folder
-			// names only.
-			if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()) && !baseDir.EndsWith(Path.AltDirectorySeparatorChar.ToString())) baseDir += Path.DirectorySeparatorChar;
+			using (var zipFile = ZipFile.OpenRead(Path.Combine(LocalDir, fileName))) {
+				string baseDir = Path.GetFullPath(destPath);
+				// The trailing separator is appended so the prefix test below compares whole folder
+				// names only.
+				if (!baseDir.EndsWith(Path.DirectorySeparatorChar.ToString()) && !baseDir.EndsWith(Path.AltDirectorySeparatorChar.ToString())) baseDir += Path.DirectorySeparatorChar;
 
-			if (zipFile.Entries.Count > 0) {
-				foreach (var curEntry in zipFile.Entries) {
-					// Progress is reported before each entry is handled, so the last report here
-					// is below 100. For 4 entries it is 0, 25, 50, 75.
-					progress = (int)(100.0 / zipFile.Entries.Count * filesProcessed);
-					string curEntryName = curEntry.FullName;
+				if (zipFile.Entries.Count > 0) {
+					foreach (var curEntry in zipFile.Entries) {
+						// Progress is reported before each entry is handled, so the last report here
+						// is below 100. For 4 entries it is 0, 25, 50, 75.
+						progress = (int)(100.0 / zipFile.Entries.Count * filesProcessed);
+						string curEntryName = curEntry.FullName;
 
-					// An empty entry name is mapped to the destination folder itself, so it passes
-					// the prefix check and is treated as a directory.
-					if (string.IsNullOrEmpty(curEntryName)) curEntryName = @".\";
+						// An empty entry name is mapped to the destination folder itself, so it passes
+						// the prefix check and is treated as a directory.
+						if (string.IsNullOrEmpty(curEntryName)) curEntryName = @".\";
 
-					OnProgress?.Invoke(progress);
-					var outFileName = Path.GetFullPath(Path.Combine(destPath, curEntryName));
-					// Guards against entries whose names climb out of the target, such as
-					// "..\\x.dll". The full path must begin with baseDir, including its trailing
-					// separator, so a sibling folder like "sdk2" never matches "sdk".
-					if (!outFileName.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) {
-						zipFile.Dispose();
-						throw new Exception("Failed to decompress " + fileName + ": entry '" + curEntry.FullName + "' lies outside of " + destPath + ".");
+						OnProgress?.Invoke(progress);
+						var outFileName = Path.GetFullPath(Path.Combine(destPath, curEntryName));
+						// Guards against entries whose names climb out of the target, such as
+						// "..\\x.dll". The full path must begin with baseDir, including its trailing
+						// separator, so a sibling folder like "sdk2" never matches "sdk".
+						if (!outFileName.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) {
+							throw new Exception("Failed to decompress " + fileName + ": entry '" + curEntry.FullName + "' lies outside of " + destPath + ".");
+						}
+						Directory.CreateDirectory(Path.GetDirectoryName(outFileName));
+
+						// Directory entries end with a separator after combining. Only their folder is
+						// created above, and nothing is extracted for them.
+						if (!outFileName.EndsWith("\\") && !outFileName.EndsWith("/")) { // curEntry is a file (not a directory name)
+							OnWriteLog?.Invoke("    Extracting " + curEntry.Name + " --> " + outFileName);
+							await Task.Run(() => {
+								curEntry.ExtractToFile(outFileName, true);
+							}).ConfigureAwait(false);
+						}
+
+						filesProcessed++;
 					}
-					Directory.CreateDirectory(Path.GetDirectoryName(outFileName));
-
-					// Directory entries end with a separator after combining. Only their folder is
-					// created above, and nothing is extracted for them.
-					if (!outFileName.EndsWith("\\") && !outFileName.EndsWith("/")) { // curEntry is a file (not a directory name)
-						OnWriteLog?.Invoke("    Extracting " + curEntry.Name + " --> " + outFileName);
-						await Task.Run(() => {
-							curEntry.ExtractToFile(outFileName, true);
-						}).ConfigureAwait(false);
-					}
-
-					filesProcessed++;
 				}
 			}
-
-			zipFile.Dispose();
 
 			OnWriteLog?.Invoke("    File decompressing done.");
 			System.Threading.Thread.Sleep(500);
@@ -242,9 +242,9 @@ namespace obreRex {
 		public void SaveFavicon(string outFile) {
 			LastResult = FileOperationResult.ERROR;
 
-			FileStream oS = new FileStream(Path.Combine(InstallDir, outFile), FileMode.Create);
-			belroMex.Properties.Resources.favicon.Save(oS);
-			oS.Close();
+			using (FileStream oS = new FileStream(Path.Combine(InstallDir, outFile), FileMode.Create)) {
+				belroMex.Properties.Resources.favicon.Save(oS);
+			}
 			LastResult = FileOperationResult.WRITTEN;
 		}
 
@@ -254,30 +254,27 @@ namespace obreRex {
 			Directory.CreateDirectory(Path.GetDirectoryName(destFile));
 			byte[] buf = new byte[FILE_COPY_BUFFER_SIZE];
 
-			var inFile = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
-			var outFile = new FileStream(destFile, FileMode.Create); // overwrites existing files
+			using (var inFile = new FileStream(srcFile, FileMode.Open, FileAccess.Read))
+			using (var outFile = new FileStream(destFile, FileMode.Create)) { // overwrites existing files
+				int progress = 0;
+				long fileSize = inFile.Length;
+				long bytesWritten = 0;
+				int nBytesRead;
 
-			int progress = 0;
-			long fileSize = inFile.Length;
-			long bytesWritten = 0;
-			int nBytesRead;
+				while ((nBytesRead = await inFile.ReadAsync(buf, 0, FILE_COPY_BUFFER_SIZE).ConfigureAwait(false)) > 0) {
+					await outFile.WriteAsync(buf, 0, nBytesRead).ConfigureAwait(false);
+					bytesWritten += nBytesRead;
+					// Progress is the share of bytes copied. A 200 KB file with a 64 KB buffer gives
+					// 32, 64, 96, then 100.
+					int newProgress = (int)(100.0 / fileSize * bytesWritten);
 
-			while ((nBytesRead = await inFile.ReadAsync(buf, 0, FILE_COPY_BUFFER_SIZE).ConfigureAwait(false)) > 0) {
-				await outFile.WriteAsync(buf, 0, nBytesRead).ConfigureAwait(false);
-				bytesWritten += nBytesRead;
-				// Progress is the share of bytes copied. A 200 KB file with a 64 KB buffer gives
-				// 32, 64, 96, then 100.
-				int newProgress = (int)(100.0 / fileSize * bytesWritten);
-
-				if (newProgress != progress) {
-					progress = newProgress;
-					// With noProgress the copy still runs fully. Only the event is suppressed.
-					if (!noProgress) OnProgress?.Invoke(progress);
+					if (newProgress != progress) {
+						progress = newProgress;
+						// With noProgress the copy still runs fully. Only the event is suppressed.
+						if (!noProgress) OnProgress?.Invoke(progress);
+					}
 				}
 			}
-
-			inFile.Close();
-			outFile.Close();
 
 			LastResult = FileOperationResult.WRITTEN;
 		}
@@ -359,15 +356,17 @@ namespace obreRex {
 			info.RedirectStandardOutput = true;
 			info.UseShellExecute = false;
 
-			var p = Process.Start(info);
-
-			// Without waiting, the result keeps ExitCode 0 and empty output, so callers cannot
-			// tell success from failure.
-			if (waitForExit) {
-				res.StdOut = await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
-				res.StdErr = await p.StandardError.ReadToEndAsync().ConfigureAwait(false);
-				p.WaitForExit();
-				res.ExitCode = p.ExitCode;
+			using (var p = Process.Start(info)) {
+				// Without waiting, the result keeps ExitCode 0 and empty output, so callers cannot
+				// tell success from failure.
+				if (waitForExit) {
+					// Both pipes are read at once, so a child that fills one of them never blocks.
+					var stdErr = p.StandardError.ReadToEndAsync();
+					res.StdOut = await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+					res.StdErr = await stdErr.ConfigureAwait(false);
+					p.WaitForExit();
+					res.ExitCode = p.ExitCode;
+				}
 			}
 
 			return res;

@@ -14,7 +14,7 @@ namespace belroMex.Tests
         public const string Setup =
             "{'vars':[{'name':'sdkVersion','value':'13.0.2628'},{'name':'SDKVERSION','value':'0'}],'type':'belroMex','version':'1.2','release':'ABC'," +
             "'config':{'downloadSource':'http://127.0.0.1:1/sdk','productList':['sdk','tools','vsix']},'productDetails':{" +
-            "'sdk':{'displayName':'SDK ${sdkVersion}','version':'${sdkVersion}','isSelectable':'true','releaseID':'r1','sdkName':'13r1','dependencies':['tools'],'files':[{'hash':'H1','name':'sdk.zip','dest':'sdk/13r1'}]}," +
+            "'sdk':{'displayName':'SDK ${sdkVersion}','version':'${sdkVersion}','isSelectable':'true','releaseID':'r1','sdkName':'13r1','dependencies':['tools'],'files':[{'hash':'H1','name':'sdk.zip','dest':'sdk/13r1'},{'hash':'H4','name':'tool.vsix','dest':'sdk'}]}," +
             "'tools':{'displayName':'Tools','version':'1.0','selectByDefault':'false','files':[{'hash':'H2','name':'tools.zip','dest':'tools','action':'unzip'}]}," +
             "'vsix':{'displayName':'Ext','version':'13.0','isSelectable':'true','isVisualStudioExtension':'true','files':[{'hash':'H3','name':'ext.vsix','vsixDetails':{'extensionGUID':'G','minVisualStudioVersion':'15.2','maxVisualStudioVersion':'*'}}]}}}";
 
@@ -40,6 +40,7 @@ namespace belroMex.Tests
             Assert.Same(setup.SDKItems[1], sdk.Dependencies.Single());
             Assert.Equal(SDKItemFile.Actions.UNZIP, sdk.Files[0].Action);
             Assert.Equal("h1", sdk.Files[0].Hash);
+            Assert.Equal(SDKItemFile.Actions.VSIX_SETUP, sdk.Files[1].Action);
             Assert.True(setup.SDKItems[2].IsVisualStudioExtension);
             Assert.Equal("15.2", setup.SDKItems[2].Files[0].VSIX.VSVersionMin.ToString());
 
