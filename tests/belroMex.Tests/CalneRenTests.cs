@@ -34,6 +34,7 @@ namespace belroMex.Tests
             await setup.LoadAsync("setup.json");
             Assert.True(setup.IsSetupJSON);
             Assert.Equal("http://127.0.0.1:1/sdk", setup.DownloadURI);
+            Assert.Equal("abc", setup.ReleaseHash);
             var sdk = setup.SDKItems[0];
             Assert.Equal("SDK 13.0.2628", sdk.DisplayName);
             Assert.Equal("13.0.2628", sdk.Version.ToString());
@@ -167,6 +168,20 @@ namespace belroMex.Tests
                 { "hash", SDKItemInstallAction.UPDATE }, { "files", SDKItemInstallAction.NONE }, { "newer", SDKItemInstallAction.NONE }, { "new", SDKItemInstallAction.INSTALL } }, actions);
             Assert.Same(setup.Items[0], plan.Items[0].NewVersion);
             Assert.Equal(ItemsManager.ItemsType.PROCESSING_LIST_ITEMS, plan.Type);
+        }
+
+        [Fact]
+        public void SetProcessingOff_DeletesAnUpdateAndDropsAnInstall()
+        {
+            var update = new SDKItem("a", "A", "1.0", true, null);
+            update.InitInstallAction(SDKItemInstallAction.UPDATE, null);
+            update.SetProcessing(false);
+            Assert.Equal(SDKItemInstallAction.DELETE, update.InstallAction);
+
+            var install = new SDKItem("b", "B", "1.0", true, null);
+            install.InitInstallAction(SDKItemInstallAction.INSTALL, null);
+            install.SetProcessing(false);
+            Assert.Equal(SDKItemInstallAction.NONE, install.InstallAction);
         }
 
         [Fact]

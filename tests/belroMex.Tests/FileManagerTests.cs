@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -147,6 +148,19 @@ namespace belroMex.Tests
             Assert.False(Directory.Exists(Path.Combine(fm.InstallDir, "copy")));
             await fm.RemoveDirectoryAsync("copy");
             Assert.Equal(FileManager.FileOperationResult.NOT_FOUND, fm.LastResult);
+        }
+
+        [Fact]
+        public void SaveFavicon_WritesAnIconThatLoadsBack()
+        {
+            string dir = TestDirs.New();
+            var fm = new FileManager { InstallDir = dir };
+            fm.SaveFavicon("favicon.ico");
+            using (var icon = new Icon(Path.Combine(dir, "favicon.ico")))
+            {
+                Assert.True(icon.Width > 0);
+            }
+            Assert.Equal(FileManager.FileOperationResult.WRITTEN, fm.LastResult);
         }
 
         [Fact]
