@@ -53,9 +53,9 @@ namespace calneRen
                     if (i == null) throw new Exception("JSON error: an item is defined as installed, but canot be found in product list.");
                     if (string.IsNullOrEmpty(i.DisplayName)) i.DisplayName = i.Name;
                     if (i.Files.Count > 0 && i.Files[0].Action != SDKItemFile.Actions.VSIX_SETUP) {
-                        // Setting IsInstaled also marks every dependency as installed,
+                        // Setting IsInstalled also marks every dependency as installed,
                         // recursively.
-                        i.IsInstaled = true;
+                        i.IsInstalled = true;
                         ItemsInstalled.Add(i);
                     }
                 }
@@ -174,7 +174,7 @@ namespace calneRen
             sdk13r1.Files.Add(new SDKItemFile("SDK files for 13r1"             , "pelvovo.sdk.13r1.132628.zip",     @"sdk/13r1",                 SDKItemFile.Actions.UNZIP, "", null));
             sdk13r1.Dependencies.Add(compArm);
             sdk13r1.Dependencies.Add(compX64);
-            sdk13r1.IsInstaled = true;
+            sdk13r1.IsInstalled = true;
             // visual studio extension
             var vsx = new SDKItem("vsix", "Visual Studio Extension", "1.0.0.0", true, null);
             vsx.IsVisualStudioExtension = true;
@@ -301,7 +301,7 @@ namespace calneRen
             Revision = version.Revision;
             isWildcard = new bool[4] { false, false, false, false };
         }
-        public void MakeUnkown()
+        public void MakeUnknown()
         {
             Major = Minor = Build = Revision = 0;
             isWildcard = new bool[4] { false, false, false, false };
@@ -611,13 +611,13 @@ namespace calneRen
         public string               SDKName           { get; set; }
         public SDKItemInstallAction InstallAction     { get; private set; }
         public bool                 NeedProcessing    { get { return InstallAction != SDKItemInstallAction.NONE; } }
-        public bool                 IsInstaled
+        public bool                 IsInstalled
         {
             get { return isInstalled; }
             set
             {
                 isInstalled = value;
-                foreach(var f in Dependencies) f.IsInstaled = value;
+                foreach(var f in Dependencies) f.IsInstalled = value;
             }
         }
         public List<SDKItem>     Dependencies { get; } = new List<SDKItem>();

@@ -107,8 +107,8 @@ namespace belroMex.Tests
             await installed.InitAsync("db.json");
             Assert.Equal(ItemsManager.ItemsType.INSTALLED_ITEMS, installed.Type);
             Assert.Equal(new[] { "sdk" }, installed.ItemsInstalled.Select(i => i.Name));
-            Assert.True(installed.GetItemByName("tools").IsInstaled);
-            Assert.False(installed.GetItemByName("vsix").IsInstaled);
+            Assert.True(installed.GetItemByName("tools").IsInstalled);
+            Assert.False(installed.GetItemByName("vsix").IsInstalled);
         }
 
         [Fact]
@@ -137,8 +137,8 @@ namespace belroMex.Tests
             db.InitAsDefaultInstallDB();
             Assert.Equal(Types.DEFAULT_INSTALLER_WEB_PATH, db.DownloadURI);
             Assert.Equal(new[] { "sdk13r1" }, db.ItemsInstalled.Select(i => i.Name));
-            Assert.True(db.Items.Where(i => !i.IsVisualStudioExtension).All(i => i.IsInstaled));
-            Assert.False(db.GetItemByName("vsix").IsInstaled);
+            Assert.True(db.Items.Where(i => !i.IsVisualStudioExtension).All(i => i.IsInstalled));
+            Assert.False(db.GetItemByName("vsix").IsInstalled);
             Assert.Equal(5, ItemsManager.GetFilesForItems(db.ItemsInstalled).Count);
             Assert.Equal("13.0.2628.0", new SDKVersion("132628").ConvertToWindowsVersion().ToString());
         }
