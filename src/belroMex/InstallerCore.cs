@@ -197,11 +197,11 @@ namespace belroMex
                         UninstallMode = true;
                         break;
                     case "installerpid":
-                        int val2;
+                        int pid;
                         // A non-numeric installerpid is ignored, and CallingInstallerEXE stays 0.
-                        if (int.TryParse(val, out val2))
+                        if (int.TryParse(val, out pid))
                         {
-                            CallingInstallerEXE = val2;
+                            CallingInstallerEXE = pid;
                         }
                         break;
                     default:
@@ -305,7 +305,7 @@ namespace belroMex
                 else
                 {
                     WebClient client = new WebClient();
-                    dlBytes = client.DownloadData(InstallerWebPath + "/belroMex" + ".json");
+                    dlBytes = client.DownloadData(InstallerWebPath + "/belroMex.json");
                 }
 
                 JavaScriptSerializer ser = new JavaScriptSerializer();
@@ -699,7 +699,7 @@ namespace belroMex
 
             Array VSInstallations;
 
-            // Step 1: - find out if we have VS2017 install and where
+            // Find out if we have a VS2017 install and where
             try
             {
                 using (Process curExec = new Process())
@@ -1018,8 +1018,8 @@ namespace belroMex
         /// </summary>
         public bool VSRunning()
         {
-            Process[] pname = Process.GetProcessesByName("devenv");
-            return pname.Length != 0;
+            Process[] devenvProcesses = Process.GetProcessesByName("devenv");
+            return devenvProcesses.Length != 0;
         }
 
         /// <summary>
