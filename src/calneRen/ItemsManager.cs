@@ -377,7 +377,7 @@ namespace calneRen
         {
             if (Major >= 1000 && Minor == -1 && Build == -1 && Revision == -1) return this;
             SDKVersion retVersion = new SDKVersion();
-            retVersion.Major = Major * 10000;                        retVersion.numberSet[MAJOR] = true;
+            retVersion.Major = Major * 10000;
             if (Build != -1) retVersion.Major += Build;
             return retVersion;
         }

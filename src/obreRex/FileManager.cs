@@ -29,9 +29,6 @@ namespace obreRex {
 		public FileManager() {
 		}
 
-		~FileManager() {
-		}
-
 		public void Init(string downloadURI, string localDir, string tempDir) {
 			DownloadURI = downloadURI;
 			// One trailing slash is dropped because every request URI is built as DownloadURI +
@@ -315,7 +312,6 @@ namespace obreRex {
 			// is pointed at that path.
 			if (!File.Exists(sourceFile)) throw new Exception("File '" + file.FileName + "' does not exists in local offline installation dir '" + LocalDir + "'");
 			file.LocalFile = sourceFile;
-			return;
 		}
 
 		public async Task InstallVSIXAsync(calneRen.SDKExtensionInstallation vsix, string logFile) {
@@ -432,11 +428,9 @@ namespace obreRex {
 			} catch (Exception exc) {
 				if (exc is WebException) {
 					var webException = exc as WebException;
-					if (webException != null) {
-						if (webException.Response != null) {
-							var response = webException.Response as HttpWebResponse;
-							if (response.StatusCode == HttpStatusCode.NotFound) LastResult = FileOperationResult.NOT_FOUND;
-						}
+					if (webException.Response != null) {
+						var response = webException.Response as HttpWebResponse;
+						if (response.StatusCode == HttpStatusCode.NotFound) LastResult = FileOperationResult.NOT_FOUND;
 					}
 				}
 
