@@ -702,48 +702,34 @@ namespace belroMex
             // Find out if we have a VS2017 install and where
             try
             {
-                using (Process curExec = new Process())
+                // vswhere is expected at its fixed location under Program Files (x86). If it is
+                // absent, starting it throws and the catch below logs the failure. ExecAsync reads
+                // both pipes at once, so vswhere never blocks on a full one.
+                var vswhere = FileManager.ExecAsync("C:\\Program Files (x86)\\Microsoft Visual Studio\\Installer\\vswhere.exe", "-all -prerelease -format json").GetAwaiter().GetResult();
+                string result = vswhere.StdOut;
+                string errors = vswhere.StdErr;
+
+                if (string.IsNullOrEmpty(errors) == false)
                 {
-                    // vswhere is expected at its fixed location under Program Files (x86). If it is
-                    // absent, Start throws and the catch below logs the failure.
-                    curExec.StartInfo.FileName = "C:\\Program Files (x86)\\Microsoft Visual Studio\\Installer\\vswhere.exe";
-                    curExec.StartInfo.Arguments = "-all -prerelease -format json";
-                    curExec.StartInfo.UseShellExecute = false;
-                    curExec.StartInfo.RedirectStandardOutput = true;
-                    curExec.StartInfo.RedirectStandardError = true;
-                    curExec.StartInfo.CreateNoWindow = true;
-
-                    curExec.Start();
-                    // Both pipes are read at once, so vswhere never blocks on a full one. Output
-                    // written only to stderr is checked after that.
-                    var errorsRead = curExec.StandardError.ReadToEndAsync();
-                    string result = curExec.StandardOutput.ReadToEnd();
-                    string errors = errorsRead.Result;
-
-                    if (string.IsNullOrEmpty(errors) == false)
-                    {
-                        Log("Executing vswhere.exe returns an error: " + errors);
-                        return;
-                    }
-
-                    curExec.WaitForExit();
-
-                    int startJSON = result.IndexOf('{');
-                    int endJSON = result.LastIndexOf('}');
-                    // The two values are equal only when both are -1, meaning the output contains no
-                    // JSON object at all.
-                    if (startJSON == endJSON)
-                    {
-                        Log("Cannot find Visual Studio installation. Required version is Visual Studio 2017, v15.2 or newer.");
-                        return;
-                    }
-
-                    JavaScriptSerializer ser = new JavaScriptSerializer();
-                    // The array output is wrapped in an object, so the deserializer returns a
-                    // dictionary and the list can be taken from "result" as an Array.
-                    result = "{ result: " + result + " }";
-                    VSInstallations = ((Dictionary<string, object>)ser.DeserializeObject(result))["result"] as Array;
+                    Log("Executing vswhere.exe returns an error: " + errors);
+                    return;
                 }
+
+                int startJSON = result.IndexOf('{');
+                int endJSON = result.LastIndexOf('}');
+                // The two values are equal only when both are -1, meaning the output contains no
+                // JSON object at all.
+                if (startJSON == endJSON)
+                {
+                    Log("Cannot find Visual Studio installation. Required version is Visual Studio 2017, v15.2 or newer.");
+                    return;
+                }
+
+                JavaScriptSerializer ser = new JavaScriptSerializer();
+                // The array output is wrapped in an object, so the deserializer returns a
+                // dictionary and the list can be taken from "result" as an Array.
+                result = "{ result: " + result + " }";
+                VSInstallations = ((Dictionary<string, object>)ser.DeserializeObject(result))["result"] as Array;
             }
             catch(Exception e)
             {
